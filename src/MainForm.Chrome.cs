@@ -29,12 +29,12 @@ internal sealed partial class MainForm
             using (var got = await http.GetAsync(offer.Source, HttpCompletionOption.ResponseHeadersRead))
             {
                 got.EnsureSuccessStatusCode(); // an error page saved as the installer is what this was written to stop
-                await using var to = File.Create(file);
+                using var to = File.Create(file);
                 await got.Content.CopyToAsync(to);
             }
             // The file is read once — what was saved, and hashed.
             bool same;
-            await using (var saved = File.OpenRead(file)) same = Updates.ShaMatches(offer.Sha256, saved);
+            using (var saved = File.OpenRead(file)) same = Updates.ShaMatches(offer.Sha256, saved);
             if (!same)
             {
                 // A download that isn't what was published isn't installed.
@@ -81,17 +81,24 @@ internal sealed partial class MainForm
     /// <summary>Adds the repositories and Reload to the window menu.</summary>
     void AddToWindowMenu()
     {
-        nint menu = GetSystemMenu(Handle, false);
-        AppendMenu(menu, MF_SEPARATOR, IntPtr.Zero, null!);
-        AppendMenu(menu, MF_STRING, ID_REPOSITORIES, "Where are my repositories…");
-        AppendMenu(menu, MF_STRING, ID_RELOAD, "Reload\tF5");
+        try
+        {
+            nint menu = GetSystemMenu(Handle, false);
+            AppendMenu(menu, MF_SEPARATOR, IntPtr.Zero, null!);
+            AppendMenu(menu, MF_STRING, ID_REPOSITORIES, "Where are my repositories…");
+            AppendMenu(menu, MF_STRING, ID_RELOAD, "Reload\tF5");
+        }
+        catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+        {
+            Log.Write($"no window menu here: {ex.Message}");
+        }
     }
 
     protected override void WndProc(ref Message m)
     {
         if (m.Msg == WM_SYSCOMMAND)
         {
-            nint command = (nint)(m.WParam & 0xFFF0);
+            nint command = (nint)m.WParam & 0xFFF0;
             if (command == ID_REPOSITORIES)
             {
                 AskForRepositories(true);

@@ -114,8 +114,8 @@ internal sealed partial class MainForm
         bool changed = false;
         foreach (string name in Repositories.ToAsk(needed, known, Directory.Exists, all))
         {
-            using var dialog = new FolderBrowserDialog { Description = Repositories.Prompt(name), UseDescriptionForTitle = true, ShowNewFolderButton = false };
-            if (known.TryGetValue(name, out string? previous) && Directory.Exists(previous)) dialog.InitialDirectory = previous;
+            using var dialog = new FolderBrowserDialog { Description = Repositories.Prompt(name), ShowNewFolderButton = false };
+            if (known.TryGetValue(name, out string? previous) && Directory.Exists(previous)) dialog.SelectedPath = previous;
             if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrEmpty(dialog.SelectedPath))
             {
                 known[name] = dialog.SelectedPath;

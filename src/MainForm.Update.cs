@@ -59,7 +59,7 @@ internal sealed partial class MainForm
             }
             if (remember) registry.SetValue("desktopShortcutChecked", 1, RegistryValueKind.DWord);
         }
-        catch (Exception ex) when (ex is COMException or IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidCastException or RuntimeBinderException)
+        catch (Exception ex) when (ex is COMException or IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidCastException or RuntimeBinderException or NotImplementedException)
         {
             Log.Write($"the Desktop shortcut wasn't made: {ex.Message}"); // a shortcut is a courtesy
         }

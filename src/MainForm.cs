@@ -182,7 +182,7 @@ internal sealed partial class MainForm : Form
         {
             var u = Routing.Parse(e.Uri);
             Place place = Routing.Navigate(u, door);
-            if (place == Place.Remote) return;
+            if (place == Place.InWindow) return;
             e.Cancel = true;
             if (place == Place.Browser && e.IsUserInitiated) OpenOutside(u);
         };
@@ -194,7 +194,7 @@ internal sealed partial class MainForm : Form
     {
         var u = Routing.Parse(e.Uri);
         NewWindowPlace verdict = Routing.NewWindow(u, door);
-        if (verdict != NewWindowPlace.Remote)
+        if (verdict != NewWindowPlace.DocumentWindow)
         {
             e.Handled = true;
             if (verdict == NewWindowPlace.Browser) OpenOutside(u);

@@ -27,7 +27,6 @@ internal static class Program
                     app.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;
             }
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Log.Start();
@@ -71,7 +70,7 @@ internal static class OpenLinks
     {
         try
         {
-            using NamedPipeClientStream pipe = new(".", Pipe, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            using NamedPipeClientStream pipe = new(".", Pipe, PipeDirection.Out);
             pipe.Connect(3000);
             using StreamWriter writer = new(pipe);
             writer.WriteLine(link);
@@ -88,7 +87,7 @@ internal static class OpenLinks
             try
             {
                 using NamedPipeServerStream pipe = new(Pipe, PipeDirection.In, 1, PipeTransmissionMode.Byte,
-                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                    PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(stop);
                 using StreamReader reader = new(pipe);
                 string? path = Scheme.PathFrom(await reader.ReadLineAsync(stop), Paths.App.Scheme);

@@ -361,3 +361,177 @@ public static class AppMark
 
     private static readonly Regex CommitWords = new("""^[0-9a-f]{7,40}$""");
 }
+
+/// Who the application is, from app.json beside the exe: the name it shows and keeps its folders
+/// under, the scheme of its links, and the MCP name it binds in the settings.
+///
+/// No file, or a field missing or not of its shape, is the default identity: IM Runway.
+public sealed record AppIdentity(string Name, string Scheme, string MutexName, string? McpName)
+{
+    // The name is also a folder name, so it holds no path characters.
+    private static readonly Regex NameWords = new("""^[A-Za-z0-9][A-Za-z0-9 ._-]{0,62}[A-Za-z0-9]$""");
+    private static readonly Regex SchemeWords = new("""^[a-z][a-z0-9+.-]{1,31}$""");
+    private static readonly Regex McpWords = new("""^[a-z0-9][a-z0-9_-]{0,63}$""");
+
+    public static readonly AppIdentity Default = Of("IM Runway", "imrunway", null);
+
+    private static AppIdentity Of(string name, string scheme, string? mcpName) =>
+        new(name, scheme, name.Replace(' ', '-') + "-one-window", mcpName);
+
+    public static AppIdentity Read(string? appJson)
+    {
+        try
+        {
+            if (JsonNode.Parse(appJson ?? "") is not JsonObject o) return Default;
+            string? mcp = null;
+            if (o["name"] is JsonValue nv && nv.TryGetValue<string>(out var name) && NameWords.IsMatch(name)
+                && o["scheme"] is JsonValue sv && sv.TryGetValue<string>(out var scheme) && SchemeWords.IsMatch(scheme)
+                && (o["mcpName"] is null || o["mcpName"] is JsonValue mv && mv.TryGetValue<string>(out mcp) && McpWords.IsMatch(mcp!)))
+                return Of(name, scheme, mcp);
+        }
+        catch (JsonException) { }
+        return Default;
+    }
+}
+
+/// The app's own links: scheme://path opens that path of the door's site in the window.
+public static class Scheme
+{
+    // A path that a browser could read as another site ("//host", "/\host") is no path of this one.
+    private static readonly Regex OnSite = new("""^/(?![/\\])[^\\\s]*$""");
+
+    private static Uri? Link(string? s, string scheme) =>
+        s is not null && Routing.Parse(s) is { } u && u.Scheme.Equals(scheme, StringComparison.OrdinalIgnoreCase) ? u : null;
+
+    public static string? LinkIn(string[] args, string scheme) => args.FirstOrDefault(a => Link(a, scheme) is not null);
+
+    /// The page path a link asks for: scheme://documents/7?x=1 asks for /documents/7?x=1.
+    public static string? PathFrom(string? link, string scheme)
+    {
+        if (Link(link, scheme) is not { UserInfo: "", IsDefaultPort: true } u || u.Host.Length == 0) return null;
+        var path = "/" + u.Host + (u.AbsolutePath == "/" ? u.Query : u.PathAndQuery);
+        return OnSite.IsMatch(path) ? path : null;
+    }
+
+    /// That path on the door's own site; null for no path.
+    public static Uri? Address(Uri door, string? path) => path is null ? null : Routing.Parse(Routing.Origin(door) + path);
+
+    /// The HKEY_CURRENT_USER rows (key, value, text) that have Windows open the scheme's links with this exe.
+    public static IEnumerable<(string Key, string Value, string Text)> Registration(string? exePath, string scheme, string appName)
+    {
+        if (string.IsNullOrEmpty(exePath)) return [];
+        var key = @"Software\Classes\" + scheme;
+        return [(key, "", "URL:" + appName), (key, "URL Protocol", ""), (key + @"\shell\open\command", "", $"\"{exePath}\" \"%1\"")];
+    }
+
+    /// The pipe a second start hands its link through: one for each Windows session.
+    public static string PipeName(int sessionId, string appName) => appName.Replace(' ', '-') + "-links-" + sessionId;
+}
+
+/// The update the page asks for: what is offered, its check, and the script that installs it.
+public static class Updates
+{
+    private static readonly Regex Sha = new("""^[0-9a-fA-F]{64}$""");
+    private static readonly Regex MsiName = new("""^[A-Za-z0-9][A-Za-z0-9._-]*\.msi$""", RegexOptions.IgnoreCase);
+    private const string FailedArgument = "--update-failed=";
+
+    public sealed record Offer(string Version, string Name, Uri Source, string Sha256);
+
+    /// "update" or "get-the-app" when the page asks for one; null for anything else.
+    public static string? Request(string? webMessageJson)
+    {
+        try
+        {
+            var root = JsonNode.Parse(webMessageJson ?? "");
+            if (root?["name"]?.GetValue<string>() != "runwayApp") return null;
+            var op = root["body"]?["op"]?.GetValue<string>();
+            return op is "update" or "get-the-app" ? op : null;
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException) { return null; }
+    }
+
+    /// The newest Windows x64 installer in the door's /downloads/apps that is newer than this one, or
+    /// null when nothing is newer or the answer is not usable.
+    public static Offer? Pick(string? json, string? mine, Uri door)
+    {
+        System.Version.TryParse(mine ?? "", out var have);
+        Offer? best = null;
+        System.Version? bestVersion = have;
+        try
+        {
+            if (JsonNode.Parse(json ?? "")?["apps"] is not JsonArray apps) return null;
+            foreach (var item in apps)
+            {
+                if (item?["platform"] is not JsonValue pv || !pv.TryGetValue<string>(out var p) || p != "windows-x64"
+                    || item["version"] is not JsonValue vv || !vv.TryGetValue<string>(out var v) || !System.Version.TryParse(v, out var version)
+                    || item["url"] is not JsonValue uv || !uv.TryGetValue<string>(out var url) || !Uri.TryCreate(door, url, out var source)
+                    || item["sha256"] is not JsonValue hv || !hv.TryGetValue<string>(out var sha) || !Sha.IsMatch(sha)) continue;
+                var name = source.Segments.LastOrDefault() ?? "";
+                if (source.Scheme is not ("https" or "http") || !MsiName.IsMatch(name)) continue;
+                if (bestVersion is null || version > bestVersion) (best, bestVersion) = (new Offer(v, name, source, sha), version);
+            }
+        }
+        catch (JsonException) { return null; }
+        return best;
+    }
+
+    /// Whether the stream's SHA-256 is the published one.
+    public static bool ShaMatches(string sha256, Stream stream)
+    {
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2"))).Equals(sha256, StringComparison.OrdinalIgnoreCase);
+    }
+
+    // Inside quotes cmd takes anything but a quote, a percent sign and a line break.
+    private static string? Quote(string s) => s.Any(c => c is '"' or '%' || char.IsControl(c)) ? null : "\"" + s + "\"";
+
+    /// update.cmd: waits for this process to end, installs quietly with a log, and opens the app again —
+    /// with the installer's code when it failed, or the download page when the app is gone.
+    public static string? InstallScript(int pid, string msi, string exe, string log, Uri failPage)
+    {
+        if (Quote(msi) is not { } m || Quote(exe) is not { } e || Quote(log) is not { } l || Quote(failPage.AbsoluteUri) is not { } f) return null;
+        return string.Join("\r\n",
+            "@echo off",
+            ":wait",
+            $"tasklist /fi \"pid eq {pid}\" /nh | find \" {pid} \" >nul && (timeout /t 1 /nobreak >nul & goto wait)",
+            $"msiexec /i {m} /qn /norestart /l*v {l}",
+            "set code=%errorlevel%",
+            "if %code%==3010 set code=0",
+            $"if %code%==0 (start \"\" {e} --installed) else if exist {e} (start \"\" {e} {FailedArgument}%code%) else (start \"\" {f})",
+            "");
+    }
+
+    /// The program and arguments that run the script without a window: %ComSpec%, else cmd.exe.
+    public static (string Program, string Arguments)? InstallCommand(string script)
+    {
+        var comSpec = Environment.GetEnvironmentVariable("ComSpec");
+        return Quote(script) is { } s ? (string.IsNullOrEmpty(comSpec) ? "cmd.exe" : comSpec!, $"/d /s /c \"{s}\"") : null;
+    }
+
+    /// The installer's failure code from the arguments update.cmd opens the app with.
+    public static int? FailedCode(string[] args) =>
+        args.Where(a => a.StartsWith(FailedArgument, StringComparison.Ordinal))
+            .Select(a => int.TryParse(a[FailedArgument.Length..], out var code) ? code : (int?)null).FirstOrDefault();
+
+    public static string FailedMessage(string appName, string? version, int code, string log) =>
+        $"The update didn't install, so this is still {appName} {version}.\n\nThe installer stopped with code {code}; its log is {log}.\n\nOpen the download page to install it yourself?";
+
+    /// The script that tells the page how the update is going.
+    public static string Reply(string state, string message, string? newVersion) =>
+        "window.dispatchEvent(new CustomEvent('runway-update', { detail: " + JsonSerializer.Serialize(new { state, message, version = newVersion }) + " }));";
+
+    /// What an earlier update leaves in the updates folder: the installer, update.cmd and install.log.
+    public static bool IsLeftover(string fileName) =>
+        fileName.EndsWith(".msi", StringComparison.OrdinalIgnoreCase) || fileName is "update.cmd" or "install.log";
+}
+
+/// The Desktop shortcut, made once for each user of a packaged build.
+public static class DesktopShortcut
+{
+    public static string FileName(string appName) => appName + ".lnk";
+
+    /// A source run does nothing; once checked, never again, so a removed shortcut stays removed;
+    /// a shortcut that is already there is only remembered.
+    public static (bool Create, bool Remember) Decide(bool packaged, bool checkedBefore, bool exists) =>
+        !packaged || checkedBefore ? (false, false) : (!exists, true);
+}
