@@ -1,0 +1,96 @@
+using System.Diagnostics;
+using System.Reflection;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Runway.Desktop.Tests;
+
+/// <summary>
+/// The program started as its users start it, through Program.Main on a thread of its own, with the
+/// WebView2 stand-in as its page. %AppData% and %LocalAppData% are a folder of the tests' own.
+/// </summary>
+internal sealed class Started : IDisposable
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "runway-tests-" + Process.GetCurrentProcess().Id);
+    public static readonly string Repo = Up(AppContext.BaseDirectory);
+    public const string Build = "0123abc";
+
+    static Started()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "roaming"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "local"));
+        Environment.SetEnvironmentVariable("ComSpec", Path.Combine(Repo, "stubs", "cmd", "cmd"));
+        File.WriteAllText(Paths.PackagedBuild, Build);
+    }
+
+    static string Up(string dir) => Directory.Exists(Path.Combine(dir, "stubs")) ? dir : Up(Path.GetDirectoryName(dir.TrimEnd('/'))!);
+
+    /// <summary>Clears what earlier starts left: settings, window place, updates and log.</summary>
+    public static void Clear()
+    {
+        foreach (string dir in new[] { "roaming", "local" })
+            if (Directory.Exists(Path.Combine(Home, dir))) Directory.Delete(Path.Combine(Home, dir), true);
+    }
+
+    /// <summary>Writes the settings file the program reads, as the helper would.</summary>
+    public static void Settings(string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Paths.Settings)!);
+        File.WriteAllText(Paths.Settings, json);
+    }
+
+    readonly Thread thread;
+    public readonly MainForm Form;
+
+    public Started(params string[] args)
+    {
+        thread = Main(args);
+        Form = Wait(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible));
+        Wait(() => Do(() => Core?.Source.StartsWith("http") == true));
+    }
+
+    /// <summary>Program.Main with these arguments, on a thread of its own.</summary>
+    public static Thread Main(params string[] args)
+    {
+        var main = typeof(MainForm).Assembly.GetType("Runway.Desktop.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var thread = new Thread(() => main.Invoke(null, [args]));
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
+    public CoreWebView2 Core => Form.Controls.OfType<WebView2>().Single().CoreWebView2;
+
+    public T Do<T>(Func<T> act) => (T)Form.Invoke(act);
+
+    /// <summary>Plays a line of the page's part on the stand-in, as typed on its input line.</summary>
+    public void Play(string line) => Do(() => Core.Play(line));
+
+    public string Log => File.Exists(Paths.LogFile) ? File.ReadAllText(Paths.LogFile) : "";
+
+    /// <summary>How often the program sent an address to the browser. Mono here has no handler for
+    /// addresses, so each one is logged as not opened.</summary>
+    public int Browser => Log.Split('\n').Count(l => l.Contains("the browser didn't open"));
+
+    /// <summary>Waits for the stand-in's record to hold a line with this text, and returns that line.</summary>
+    public string Saw(string text) => Wait(() => Do(() => Core.Record.LastOrDefault(r => r.Contains(text))));
+
+    public static T Wait<T>(Func<T?> found, int seconds = 30)
+    {
+        for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; Thread.Sleep(50))
+            if (found() is { } f && !f.Equals(false)) return f;
+        throw new TimeoutException("not seen in time");
+    }
+
+    public bool Closed => thread.Join(0);
+
+    public void Dispose()
+    {
+        if (!Closed && !Form.IsDisposed) Form.BeginInvoke(() => Form.Close());
+        Assert.True(thread.Join(30000), "the program didn't end");
+        // Mono doesn't cancel a pipe's wait: an empty link lets the closed window's listener see it is stopping.
+        OpenLinks.Send("");
+    }
+}
