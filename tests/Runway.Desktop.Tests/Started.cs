@@ -8,8 +8,9 @@ using Microsoft.Web.WebView2.WinForms;
 namespace Runway.Desktop.Tests;
 
 /// <summary>
-/// The program started as its users start it, through Program.Main on a thread of its own, with the
-/// WebView2 stand-in as its page. %AppData% and %LocalAppData% are a folder of the tests' own.
+/// The program started as its users start it, through Program.Main, with the WebView2 stand-in as its page.
+/// Every start runs on one window thread: Mono sends the continuations of awaits to the first thread that
+/// had a window. %AppData% and %LocalAppData% are a folder of the tests' own.
 /// </summary>
 internal sealed class Started : IDisposable
 {
@@ -23,6 +24,9 @@ internal sealed class Started : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "local"));
         Environment.SetEnvironmentVariable("ComSpec", Path.Combine(Repo, "stubs", "cmd", "cmd"));
         File.WriteAllText(Paths.PackagedBuild, Build);
+        var windows = new Thread(() => { foreach (var start in Starts.GetConsumingEnumerable()) start(); }) { IsBackground = true };
+        windows.SetApartmentState(ApartmentState.STA);
+        windows.Start();
     }
 
     static string Up(string dir) => Directory.Exists(Path.Combine(dir, "stubs")) ? dir : Up(Path.GetDirectoryName(dir.TrimEnd('/'))!);
@@ -41,25 +45,28 @@ internal sealed class Started : IDisposable
         File.WriteAllText(Paths.Settings, json);
     }
 
-    readonly Thread thread;
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Starts = new();
+    readonly Task ended;
     public readonly MainForm Form;
 
     public Started(params string[] args)
     {
-        thread = Main(args);
-        Form = Wait(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible));
+        var done = new TaskCompletionSource<bool>();
+        Starts.Add(() =>
+        {
+            try { Main(args); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+            // A program's end lets its mutex go; this thread goes on, so it lets it go itself.
+            try { using var held = Mutex.OpenExisting(Paths.App.MutexName); held.ReleaseMutex(); }
+            catch (Exception e) when (e is WaitHandleCannotBeOpenedException or ApplicationException) { }
+        });
+        ended = done.Task;
+        Form = Wait(() => ended.IsCompleted ? throw new InvalidOperationException("the program ended", ended.Exception) : Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible));
         Wait(() => Do(() => Core?.Source.StartsWith("http") == true));
     }
 
-    /// <summary>Program.Main with these arguments, on a thread of its own.</summary>
-    public static Thread Main(params string[] args)
-    {
-        var main = typeof(MainForm).Assembly.GetType("Runway.Desktop.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var thread = new Thread(() => main.Invoke(null, [args]));
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return thread;
-    }
+    public static void Main(params string[] args) =>
+        typeof(MainForm).Assembly.GetType("Runway.Desktop.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [args]);
 
     public CoreWebView2 Core => Form.Controls.OfType<WebView2>().Single().CoreWebView2;
 
@@ -75,7 +82,14 @@ internal sealed class Started : IDisposable
     public int Browser => Log.Split('\n').Count(l => l.Contains("the browser didn't open"));
 
     /// <summary>Waits for the stand-in's record to hold a line with this text, and returns that line.</summary>
-    public string Saw(string text) => Wait(() => Do(() => Core.Record.LastOrDefault(r => r.Contains(text))));
+    public string Saw(string text)
+    {
+        try { return Wait(() => Do(() => Core.Record.LastOrDefault(r => r.Contains(text)))); }
+        catch (TimeoutException)
+        {
+            throw new TimeoutException($"not seen: {text}\nthe page's record:\n{string.Join("\n", Do(() => Core.Record))}\nthe log:\n{Log}");
+        }
+    }
 
     public static T Wait<T>(Func<T?> found, int seconds = 30)
     {
@@ -84,12 +98,12 @@ internal sealed class Started : IDisposable
         throw new TimeoutException("not seen in time");
     }
 
-    public bool Closed => thread.Join(0);
+    public bool Closed => ended.IsCompleted;
 
     public void Dispose()
     {
         if (!Closed && !Form.IsDisposed) Form.BeginInvoke(() => Form.Close());
-        Assert.True(thread.Join(30000), "the program didn't end");
+        Assert.True(ended.Wait(30000), "the program didn't end");
         // Mono doesn't cancel a pipe's wait: an empty link lets the closed window's listener see it is stopping.
         OpenLinks.Send("");
     }

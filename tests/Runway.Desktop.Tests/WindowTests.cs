@@ -21,7 +21,7 @@ public class WindowTests
     public void A_second_start_hands_its_link_to_the_window_already_open()
     {
         using var app = new Started();
-        Assert.True(Started.Main("imrunway://documents/9").Join(30000));
+        Assert.True(Task.Run(() => Started.Main("imrunway://documents/9")).Wait(30000));
         app.Saw("loaded https://app.example/documents/9");
     }
 
