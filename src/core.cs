@@ -471,7 +471,7 @@ public static class Updates
                 if (bestVersion is null || version > bestVersion) (best, bestVersion) = (new Offer(v, name, source, sha), version);
             }
         }
-        catch (JsonException) { return null; }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { return null; }
         return best;
     }
 
