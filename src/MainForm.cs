@@ -206,7 +206,14 @@ internal sealed partial class MainForm : Form
         var inner = new WebView2 { Dock = DockStyle.Fill };
         popup.Controls.Add(inner);
         popup.Show();
-        await inner.EnsureCoreWebView2Async(environment);
+        try { await inner.EnsureCoreWebView2Async(environment); }
+        catch (Exception ex)
+        {
+            Log.Write($"the document's window didn't open: {ex.Message}");
+            e.Handled = true;
+            deferral.Complete();
+            return;
+        }
         inner.CoreWebView2.Settings.IsStatusBarEnabled = false;
         Wire(inner.CoreWebView2);
         // The document's own window.close() closes its window.

@@ -133,9 +133,9 @@ public static class Repositories
         var known = new Dictionary<string, string>();
         try
         {
-            if (JsonNode.Parse(settingsJson ?? "")?["repositories"] is not JsonArray arr) return known;
+            if ((JsonNode.Parse(settingsJson ?? "") as JsonObject)?["repositories"] is not JsonArray arr) return known;
             foreach (var item in arr)
-                if (item?["name"] is JsonValue nv && nv.TryGetValue<string>(out var n)
+                if (item is JsonObject && item["name"] is JsonValue nv && nv.TryGetValue<string>(out var n)
                     && item["path"] is JsonValue pv && pv.TryGetValue<string>(out var p))
                     known[n.ToLowerInvariant()] = p;
         }
@@ -267,7 +267,7 @@ public static class Settings
     {
         try
         {
-            if (JsonNode.Parse(settingsJson ?? "")?["door"] is JsonValue v
+            if ((JsonNode.Parse(settingsJson ?? "") as JsonObject)?["door"] is JsonValue v
                 && v.TryGetValue<string>(out var s) && Routing.Parse(s) is { } u
                 && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp))
                 return u;

@@ -34,7 +34,7 @@ public class HelperTests
     {
         string docs = Directory.CreateDirectory(Path.Combine(Started.Home, "im-docs")).FullName;
         string old = Directory.CreateDirectory(Path.Combine(Started.Home, "old")).FullName;
-        Started.Settings($$"""{"door": "https://app.example", "repositories": [{"name": "im-docs", "path": "{{docs}}"}, {"name": "old", "path": "{{old}}"}]}""");
+        Started.Settings($$"""{"door": "https://app.example", "repositories": ["stray", {"name": "im-docs", "path": "{{docs}}"}, {"name": "old", "path": "{{old}}"}]}""");
         using var app = new Started();
         var first = Handed(app.Saw("script run: if (location.origin"));
         int before = Started.Wait(() => Helpers().SingleOrDefault());

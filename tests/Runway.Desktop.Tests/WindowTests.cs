@@ -13,6 +13,7 @@ public class WindowTests
             Assert.Equal("https://app.example/app", app.Do(() => app.Core.Source));
             Assert.EndsWith(" IMRunwayApp/1.4.0 (windows) IMRunwayBuild/" + Started.Build, app.Do(() => app.Core.Settings.UserAgent));
         }
+        Started.Settings("[]"); // names no door
         using (var app = new Started("imrunway://documents/7?x=1"))
             Assert.Equal("https://app.example/documents/7?x=1", app.Do(() => app.Core.Source));
     }
