@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
 namespace Runway.Desktop;

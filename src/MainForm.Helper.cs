@@ -1,7 +1,4 @@
-using System.ComponentModel;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace Runway.Desktop;
 

@@ -1,8 +1,5 @@
-using System.ComponentModel;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
 namespace Runway.Desktop;

@@ -1,9 +1,7 @@
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Microsoft.Web.WebView2.Core;
 
 namespace Runway.Desktop;
 
