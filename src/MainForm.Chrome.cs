@@ -50,15 +50,13 @@ internal sealed partial class MainForm
             string? text = Updates.InstallScript(Environment.ProcessId, file, exe,
                 Path.Combine(Paths.UpdatesFolder, "install.log"),
                 new Uri(Routing.Origin(door) + "/get-the-app"));
-            (string, string) cmd;
-            if (text == null || Updates.InstallCommand(script) is not { } found) { Failed("This computer's folder names stop the installer from starting by itself."); return; }
-            cmd = found;
+            if (text == null || Updates.InstallCommand(script) is not { } cmd) { Failed("This computer's folder names stop the installer from starting by itself."); return; }
             File.WriteAllText(script, text, new UTF8Encoding(false));
             Bubble("installing", $"Installing {app.Name} {offer.Version}. It closes now and opens again by itself in a minute.", offer.Version);
             Log.Write($"installing {offer.Version}");
             await Task.Delay(1500); // the bubble is read before Runway closes
             helper?.Dispose(); helper = null; // the helper stops before the install runs
-            Process.Start(new ProcessStartInfo(cmd.Item1, cmd.Item2) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Paths.UpdatesFolder });
+            Process.Start(new ProcessStartInfo(cmd.Program, cmd.Arguments) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Paths.UpdatesFolder });
             Close(); // the installer replaces the running copy
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException or Win32Exception)

@@ -11,7 +11,7 @@ internal sealed partial class MainForm
         EnsureSettings();
         helper = HelperProcess.Start(line =>
         {
-            if (Handover.Parse(line) is { } found) OnUi(() => HandOver(found.Item1, found.Item2));
+            if (Handover.Parse(line) is { } found) OnUi(() => HandOver(found.Port, found.Token));
         });
     }
 
