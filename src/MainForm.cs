@@ -68,10 +68,10 @@ internal sealed partial class MainForm : Form
 
     static readonly nint ID_REPOSITORIES = 0x0100, ID_RELOAD = 0x0110;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     static extern nint GetSystemMenu(nint window, bool revert);
 
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern bool AppendMenu(nint menu, int flags, nint id, string text);
 
     void ScreensChanged(object? sender, EventArgs e) => OnUi(() =>
@@ -80,7 +80,7 @@ internal sealed partial class MainForm : Form
     });
 
     // Events from other threads reach the window through its own thread.
-    void OnUi(System.Action act)
+    void OnUi(Action act)
     {
         if (IsDisposed || Disposing || !IsHandleCreated) return; // the window is gone: nothing to tell it
         try { BeginInvoke(act); } catch (InvalidOperationException) { }

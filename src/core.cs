@@ -311,7 +311,7 @@ public static class WindowPlace
         catch (JsonException) { return null; }
     }
 
-    public static string Write(System.Drawing.Rectangle bounds, bool maximized) =>
+    public static string Write(Rectangle bounds, bool maximized) =>
         JsonSerializer.Serialize(new Saved(bounds.X, bounds.Y, bounds.Width, bounds.Height, maximized));
 
     public record Saved(int X, int Y, int Width, int Height, bool Maximized)
