@@ -83,7 +83,7 @@ public static class Handover
     {
         if (!Port.IsMatch(port) || !Token.IsMatch(token)) throw new ArgumentException("not a helper port and key");
         var wire = JsonSerializer.Serialize(new { port, token });
-        // Only for our own site: the valve never rides along to whatever else the page opens.
+        // Only for our own site: the port and key never ride along to whatever else the page opens.
         return "if (location.origin === "
             + JsonSerializer.Serialize(Routing.Origin(door))
             + ") { try { sessionStorage.setItem('runway.helper', "
@@ -192,7 +192,6 @@ public static class Settings
         return string.IsNullOrEmpty(t) || Routing.Parse(t) is not { Scheme: "https", UserInfo: "",
             AbsolutePath: "/", Query: "", Fragment: "" } u ? null : new Uri(Routing.Origin(u));
     }
-
 
     private static readonly Regex ClientId = new("""^[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}$""");
     /// A packaged build's Microsoft 365 client ID. Null or anything that is not a
@@ -354,7 +353,9 @@ public static class AppMark
 
     /// A commit name, lower-cased so it means one thing on every platform.
     public static string? Build(string? text)
-    {  var commit = text?.Trim().ToLowerInvariant(); return commit is not null && CommitWords.IsMatch(commit) ? commit : null;
+    {
+        var commit = text?.Trim().ToLowerInvariant();
+        return commit is not null && CommitWords.IsMatch(commit) ? commit : null;
     }
 
     private static readonly Regex CommitWords = new("""^[0-9a-f]{7,40}$""");
