@@ -174,7 +174,7 @@ internal sealed partial class MainForm : Form
                 case Place.Nowhere:
                     // An address with no place to go is dropped with a record.
                     e.Cancel = true;
-                    Log.Write($"not opened: an address that isn't a web page");
+                    Log.Write("not opened: an address that isn't a web page");
                     break;
             }
         };
