@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -333,7 +332,7 @@ public static class HelperStart
 /// How the application names itself in its user agent.
 public static class AppMark
 {
-    public static string Mark(System.Version? version, string? build = null)
+    public static string Mark(Version? version, string? build = null)
     {
         var identity = "IMRunwayApp/" + (version is null ? "0.0.0" : version.ToString(3)) + " (windows)";
         var commit = Build(build);
@@ -344,7 +343,7 @@ public static class AppMark
     /// kept in full, with this application's mark on the end of it — a page
     /// that knows Edge keeps recognising the host; a page that asks what this
     /// is finds out.
-    public static string UserAgent(string? edge, System.Version? version, string? build = null)
+    public static string UserAgent(string? edge, Version? version, string? build = null)
     {
         var mark = Mark(version, build);
         var platform = (edge ?? "").Trim();
@@ -453,16 +452,16 @@ public static class Updates
     /// null when nothing is newer or the answer is not usable.
     public static Offer? Pick(string? json, string? mine, Uri door)
     {
-        System.Version.TryParse(mine ?? "", out var have);
+        Version.TryParse(mine ?? "", out var have);
         Offer? best = null;
-        System.Version? bestVersion = have;
+        Version? bestVersion = have;
         try
         {
             if (JsonNode.Parse(json ?? "")?["apps"] is not JsonArray apps) return null;
             foreach (var item in apps)
             {
                 if (item?["platform"] is not JsonValue pv || !pv.TryGetValue<string>(out var p) || p != "windows-x64"
-                    || item["version"] is not JsonValue vv || !vv.TryGetValue<string>(out var v) || !System.Version.TryParse(v, out var version)
+                    || item["version"] is not JsonValue vv || !vv.TryGetValue<string>(out var v) || !Version.TryParse(v, out var version)
                     || item["url"] is not JsonValue uv || !uv.TryGetValue<string>(out var url) || !Uri.TryCreate(door, url, out var source)
                     || item["sha256"] is not JsonValue hv || !hv.TryGetValue<string>(out var sha) || !Sha.IsMatch(sha)) continue;
                 var name = source.Segments.LastOrDefault() ?? "";
