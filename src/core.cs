@@ -384,7 +384,7 @@ public sealed record AppIdentity(string Name, string Scheme, string MutexName, s
             string? mcp = null;
             if (o["name"] is JsonValue nv && nv.TryGetValue<string>(out var name) && NameWords.IsMatch(name)
                 && o["scheme"] is JsonValue sv && sv.TryGetValue<string>(out var scheme) && SchemeWords.IsMatch(scheme)
-                && (o["mcpName"] is null || o["mcpName"] is JsonValue mv && mv.TryGetValue<string>(out mcp) && McpWords.IsMatch(mcp!)))
+                && (o["mcpName"] is null || o["mcpName"] is JsonValue mv && mv.TryGetValue<string>(out mcp) && McpWords.IsMatch(mcp)))
                 return Of(name, scheme, mcp);
         }
         catch (JsonException) { }
@@ -503,7 +503,7 @@ public static class Updates
     public static (string Program, string Arguments)? InstallCommand(string script)
     {
         var comSpec = Environment.GetEnvironmentVariable("ComSpec");
-        return Quote(script) is { } s ? (string.IsNullOrEmpty(comSpec) ? "cmd.exe" : comSpec!, $"/d /s /c \"{s}\"") : null;
+        return Quote(script) is { } s ? (string.IsNullOrEmpty(comSpec) ? "cmd.exe" : comSpec, $"/d /s /c \"{s}\"") : null;
     }
 
     /// The installer's failure code from the arguments update.cmd opens the app with.
