@@ -26,7 +26,7 @@ public static class Routing
     public static Uri AppAddress(Uri door) => new(door.GetLeftPart(UriPartial.Authority) + door.AbsolutePath.TrimEnd('/') + "/app");
 
     /// scheme://host[:port] — the address's whole identity, compared the way a browser does.
-    public static string Origin(Uri door) => door.GetLeftPart(UriPartial.Authority);
+    public static string Origin(Uri u) => u.GetLeftPart(UriPartial.Authority);
 
     public const string DefaultDoor = "https://app.example";
 
