@@ -251,8 +251,8 @@ public static class Settings
         try
         {
             if (JsonNode.Parse(legacyJson) is not JsonObject o) return null;
-            if (o["door"] is not JsonValue d || !d.TryGetValue<string>(out var dvs) || Routing.Parse(dvs) is not { } dv
-                || !Routing.Origin(dv).Equals(Routing.Origin(packaged), StringComparison.OrdinalIgnoreCase)) return null;
+            if (o["door"] is not JsonValue dv || !dv.TryGetValue<string>(out var d) || Routing.Parse(d) is not { } u
+                || !Routing.Origin(u).Equals(Routing.Origin(packaged), StringComparison.OrdinalIgnoreCase)) return null;
             return legacyJson;
         }
         catch (JsonException) { return null; }
