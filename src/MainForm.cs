@@ -214,7 +214,6 @@ internal sealed partial class MainForm : Form
             deferral.Complete();
             return;
         }
-        inner.CoreWebView2.Settings.IsStatusBarEnabled = false;
         Wire(inner.CoreWebView2);
         // The document's own window.close() closes its window.
         inner.CoreWebView2.WindowCloseRequested += (_, _) => popup.Close();
