@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 
 namespace Runway.Desktop;
 
-/// <summary>Runway's one window. user32 is P/Invoke, interop — not a dependency.</summary>
+/// <summary>Runway's one window.</summary>
 internal sealed partial class MainForm : Form
 {
     static readonly Uri? packaged = Settings.Packaged(TryRead(Paths.PackagedDoor));
