@@ -25,11 +25,11 @@ internal sealed partial class MainForm
             Bubble("downloading", $"Downloading {app.Name} {offer.Version}…", offer.Version);
             Directory.CreateDirectory(Paths.UpdatesFolder);
             file = Path.Combine(Paths.UpdatesFolder, offer.Name);
-            using (var got = await http.GetAsync(offer.Source, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await http.GetAsync(offer.Source, HttpCompletionOption.ResponseHeadersRead))
             {
-                got.EnsureSuccessStatusCode(); // an error page saved as the installer is what this was written to stop
-                using var to = File.Create(file);
-                await got.Content.CopyToAsync(to);
+                response.EnsureSuccessStatusCode(); // an error page saved as the installer is what this was written to stop
+                using var output = File.Create(file);
+                await response.Content.CopyToAsync(output);
             }
             // The file is read once — what was saved, and hashed.
             bool same;
