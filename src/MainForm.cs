@@ -51,7 +51,6 @@ internal sealed partial class MainForm : Form
     /// <summary>Restores the window where it was left — a monitor that's gone brings it onto a screen that's there — or fills the display when it has never been opened.</summary>
     void PlaceWindow()
     {
-        var screens = Screen.AllScreens.Select(s => s.WorkingArea).ToList();
         WindowPlace.Saved? saved = WindowPlace.Read(TryRead(Paths.Window));
         if (saved == null)
         {
@@ -60,7 +59,7 @@ internal sealed partial class MainForm : Form
             WindowState = FormWindowState.Maximized;
             return;
         }
-        Bounds = WindowPlace.Fit(saved.Bounds, screens);
+        Bounds = WindowPlace.Fit(saved.Bounds, Screen.AllScreens.Select(s => s.WorkingArea).ToList());
         if (saved.Maximized) WindowState = FormWindowState.Maximized;
     }
 
