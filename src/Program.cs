@@ -37,7 +37,7 @@ internal static class Program
         }
         finally
         {
-            mutex?.Dispose();
+            mutex.Dispose();
         }
     }
 
